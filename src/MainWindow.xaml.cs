@@ -364,9 +364,9 @@ public partial class MainWindow : Window
 
     private static decimal ParseDecimal(string text, string name)
     {
-        // Invariant culture is tried first, so a dot is always accepted as the decimal point; the
-        // current culture is used only when that parse fails.
-        if (!decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var value) &&
+        // Invariant culture, without group separators, is tried first, so a dot is always the
+        // decimal point; a comma is read only by the current culture, when that parse fails.
+        if (!decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) &&
             !decimal.TryParse(text, out value))
         {
             throw new InvalidOperationException($"{name}格式不正确。");
