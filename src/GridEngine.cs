@@ -144,7 +144,7 @@ public sealed class GridEngine : IAsyncDisposable
         for (int i = 0, count = _orders.Count; i < count; i++)
         {
             var order = _orders[i];
-            if (order.State is not ("live" or "partially_filled"))
+            if (!order.IsActive())
             {
                 continue;
             }
@@ -179,7 +179,7 @@ public sealed class GridEngine : IAsyncDisposable
         for (var i = 0; i < _orders.Count; i++)
         {
             var order = _orders[i];
-            if (order.State is not ("live" or "partially_filled"))
+            if (!order.IsActive())
             {
                 continue;
             }

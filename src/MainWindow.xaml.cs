@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         }
 
         // For example, 3 "live", 1 "partially_filled" and 2 "filled" orders give 4 active.
-        var active = orders.Count(o => o.State is "live" or "partially_filled");
+        var active = orders.Count(o => o.IsActive());
         ActiveOrdersText.Text = active.ToString();
         OrderHintText.Text = $"  {active} 个活动委托";
     }
